@@ -35,6 +35,29 @@ public sealed class TranscriptOutputWriterTests : IDisposable
     }
 
     [Fact]
+    public void A_diarized_recording_keeps_the_plain_text_of_a_part_without_speaker_segments()
+    {
+        ChunkTranscript labelled = Chunk(0, 0, 5, "Hi. Hello.") with
+        {
+            SpeakerSegments = [new("A", TimeSpan.Zero, TimeSpan.FromSeconds(30), "Hi."), new("B", TimeSpan.FromSeconds(30), TimeSpan.FromMinutes(1), "Hello.")]
+        };
+        FileTranscriptionResult result = Recording("call.wav", labelled, Chunk(1, 5, 10, "Plain part. "), Chunk(2, 10, 12, "  "));
+
+        IReadOnlyList<string> paths = _writer.WriteIndividual(result, _root, exportText: true, exportMarkdown: true, includeTimestamps: true);
+
+        Assert.Equal(
+            "call.wav\n========\n\nNote: This recording exceeded one upload. Speaker labels are scoped to each Part; " +
+            "the same letter in different Parts does not guarantee the same person.\n\n" +
+            "[00:00:00–00:00:30] A:\nHi.\n\n[00:00:30–00:01:00] B:\nHello.\n\n[00:05:00–00:10:00]\nPlain part.\n",
+            File.ReadAllText(paths[0]).ReplaceLineEndings("\n"));
+        Assert.Equal(
+            "# call.wav\n\n> **Speaker-label scope:** This recording exceeded one upload. Labels are scoped to each Part; " +
+            "the same letter in different Parts does not guarantee the same person.\n\n" +
+            "## A — 00:00:00–00:00:30\n\nHi.\n\n## B — 00:00:30–00:01:00\n\nHello.\n\n## 00:05:00–00:10:00\n\nPlain part.\n",
+            File.ReadAllText(paths[1]).ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void A_second_export_of_the_same_recording_gets_a_numbered_name()
     {
         FileTranscriptionResult result = Recording("memo.m4a", Chunk(0, 0, 1, "First."));

@@ -166,7 +166,7 @@ public sealed class TranscriptOutputWriter
     {
         // Speaker layout is used only when the result is flagged for diarization and at least one
         // chunk really has segments. Otherwise the plain layout is used, even for a diarize model.
-        if (result.HasSpeakerDiarization && result.Chunks.Any(chunk => chunk.SpeakerSegments.Count > 0))
+        if (result.HasSpeakerDiarization && result.Chunks.Any(chunk => chunk.SpeakerSegments?.Count > 0))
         {
             return BuildDiarizedTextBody(result, includeTimestamps);
         }
@@ -202,7 +202,7 @@ public sealed class TranscriptOutputWriter
         {
             // A chunk without segments in a diarized result falls back to its plain text.
             // Whitespace-only chunks are left out, so no empty block appears.
-            if (chunk.SpeakerSegments.Count == 0)
+            if (chunk.SpeakerSegments is not { Count: > 0 })
             {
                 if (!string.IsNullOrWhiteSpace(chunk.Text))
                 {
@@ -271,7 +271,7 @@ public sealed class TranscriptOutputWriter
         bool includeTimestamps,
         int headingLevel)
     {
-        if (result.HasSpeakerDiarization && result.Chunks.Any(chunk => chunk.SpeakerSegments.Count > 0))
+        if (result.HasSpeakerDiarization && result.Chunks.Any(chunk => chunk.SpeakerSegments?.Count > 0))
         {
             return BuildDiarizedMarkdownBody(result, includeTimestamps, headingLevel);
         }
@@ -314,7 +314,7 @@ public sealed class TranscriptOutputWriter
 
         foreach (var chunk in result.Chunks)
         {
-            if (chunk.SpeakerSegments.Count == 0)
+            if (chunk.SpeakerSegments is not { Count: > 0 })
             {
                 if (!string.IsNullOrWhiteSpace(chunk.Text))
                 {
