@@ -38,10 +38,10 @@ public sealed class AppSettingsService
             byte[] bytes = BoundedFileReader.ReadAllBytes(SettingsPath, MaximumSettingsFileBytes);
             // Strict UTF-8 decoding throws DecoderFallbackException on invalid bytes, which the
             // filter below turns into defaults.
-            AppSettings? loadedSettings = JsonSerializer.Deserialize<AppSettings>(new UTF8Encoding(false, true).GetString(bytes), JsonOptions);
             // A file containing just JSON null deserializes to null, and it is treated like a
             // missing file.
-            AppSettings settings = loadedSettings ?? new AppSettings();
+            AppSettings settings = JsonSerializer.Deserialize<AppSettings>(new UTF8Encoding(false, true).GetString(bytes), JsonOptions)
+                ?? new AppSettings();
             Normalize(settings);
             StartupDiagnostics.Write("SETTINGS", "Settings loaded successfully.");
             return settings;
@@ -181,10 +181,10 @@ public sealed class AppSettingsService
         // are moved to gpt-transcribe with its default price. A custom price keeps the old model
         // name, so it can still be caught by the upload check below.
         if (settings.SettingsSchemaVersion < 2
-            && string.Equals(settings.Model, "gpt-4o-transcribe", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(settings.Model, TranscriptionModelCatalog.Gpt4oModel, StringComparison.OrdinalIgnoreCase)
             && Math.Abs(settings.CustomPricePerMinute - 0.006d) < 0.0000001d)
         {
-            settings.Model = "gpt-transcribe";
+            settings.Model = TranscriptionModelCatalog.DefaultFileModel;
             settings.CustomPricePerMinute = TranscriptionModelCatalog.DefaultPricePerMinute(settings.Model);
         }
         // Stamped after the migration check so that check sees the version the file was saved
@@ -192,10 +192,10 @@ public sealed class AppSettingsService
         settings.SettingsSchemaVersion = 4;
 
         settings.OutputDirectory = InputValidation.TruncateWithoutSplittingSurrogatePair(settings.OutputDirectory ?? string.Empty, 2048);
-        settings.Model = string.IsNullOrWhiteSpace(settings.Model) ? "gpt-transcribe" : InputValidation.TruncateWithoutSplittingSurrogatePair(settings.Model.Trim(), 128);
+        settings.Model = string.IsNullOrWhiteSpace(settings.Model) ? TranscriptionModelCatalog.DefaultFileModel : InputValidation.TruncateWithoutSplittingSurrogatePair(settings.Model.Trim(), 128);
         if (!TranscriptionModelCatalog.SupportsFileUploads(settings.Model))
         {
-            settings.Model = "gpt-transcribe";
+            settings.Model = TranscriptionModelCatalog.DefaultFileModel;
             settings.CustomPricePerMinute = TranscriptionModelCatalog.DefaultPricePerMinute(settings.Model);
         }
         // An unparsable language or keyword list is cleared rather than rejecting the whole file.
@@ -205,7 +205,7 @@ public sealed class AppSettingsService
         catch (ArgumentException) { settings.Keywords = string.Empty; }
         // Null means the property was absent, so the default prompt applies. An explicitly empty
         // prompt is kept.
-        settings.Prompt = InputValidation.TruncateWithoutSplittingSurrogatePair(settings.Prompt ?? "Transcribe faithfully and completely. Do not summarize, omit, paraphrase, or add commentary. Preserve sentence order and meaning. Add sensible punctuation and paragraph breaks. Spell names and technical terms carefully.", 12000);
+        settings.Prompt = InputValidation.TruncateWithoutSplittingSurrogatePair(settings.Prompt ?? AppSettings.DefaultPrompt, 12000);
         settings.ChunkMegabytes = Math.Clamp(settings.ChunkMegabytes, 5, 24);
         settings.MaximumChunkMinutes = Math.Clamp(settings.MaximumChunkMinutes, 3, 5);
         settings.RetryCount = Math.Clamp(settings.RetryCount, 0, 5);
