@@ -40,18 +40,16 @@ public sealed class TranscriptOutputWriter
             var safeName = Formatters.SafeFileName(result.SourceName) + ".transcript";
             if (exportText)
             {
-                var textPath = WriteUniqueAtomic(
+                outputs.Add(WriteUniqueAtomic(
                     Path.Combine(outputDirectory, safeName + ".txt"),
-                    BuildText(result, includeTimestamps));
-                outputs.Add(textPath);
+                    BuildText(result, includeTimestamps)));
             }
 
             if (exportMarkdown)
             {
-                var markdownPath = WriteUniqueAtomic(
+                outputs.Add(WriteUniqueAtomic(
                     Path.Combine(outputDirectory, safeName + ".md"),
-                    BuildMarkdown(result, includeTimestamps));
-                outputs.Add(markdownPath);
+                    BuildMarkdown(result, includeTimestamps)));
             }
 
             return outputs;
@@ -116,8 +114,7 @@ public sealed class TranscriptOutputWriter
                     builder.AppendLine();
                 }
 
-                var path = WriteUniqueAtomic(Path.Combine(outputDirectory, safeName + ".txt"), builder.ToString());
-                outputs.Add(path);
+                outputs.Add(WriteUniqueAtomic(Path.Combine(outputDirectory, safeName + ".txt"), builder.ToString()));
             }
 
             if (exportMarkdown)
@@ -135,8 +132,7 @@ public sealed class TranscriptOutputWriter
                     builder.AppendLine();
                 }
 
-                var path = WriteUniqueAtomic(Path.Combine(outputDirectory, safeName + ".md"), builder.ToString());
-                outputs.Add(path);
+                outputs.Add(WriteUniqueAtomic(Path.Combine(outputDirectory, safeName + ".md"), builder.ToString()));
             }
 
             return outputs;
