@@ -145,7 +145,7 @@ public static partial class WindowsSecurity
             // The chain below reaches the desktop shell's dispatch object so ShellExecute runs
             // inside the Explorer process, and the new process gets Explorer's privilege level
             // instead of this process's.
-            IShellWindows shellWindows = (IShellWindows)(object)new ShellWindowsClass();
+            IShellWindows shellWindows = (IShellWindows)new ShellWindowsClass();
             object location = CsidlDesktop;
             object empty = new();
             // Finds the desktop window (CSIDL 0, desktop class) and asks for its dispatch object;
